@@ -26,6 +26,9 @@ def blank_png(width=540, height=960):
             + chunk(b"IDAT", zlib.compress(rows)) + chunk(b"IEND", b""))
 
 
+SCREEN = blank_png()
+
+
 class Instance:
     def __init__(self, port, state):
         self.port, self.state, self.storage = port, state, {}
@@ -38,7 +41,7 @@ class Instance:
                 return b"Events injected: 1\n"
             return b"** No activities found to run, monkey aborted.\n"
         if args[:2] == ["screencap", "-p"] and len(args) > 2:
-            self.storage[args[2]] = blank_png()
+            self.storage[args[2]] = SCREEN
         return b""
 
 
