@@ -21,16 +21,14 @@ class Program
         ExecuteCommand("adb devices");
 
         // Batch pertama
-        List<int> failedPorts = RunBatch(5501, 5522, folderPath);
-        retryPorts.AddRange(failedPorts);
+        retryPorts.AddRange(RunBatch(5501, 5522, folderPath));
 
         // Delay sebelum batch kedua
         Console.WriteLine("[WAIT] Waiting 10 seconds before next batch...");
         Thread.Sleep(10000);
 
         // Batch kedua
-        List<int> failedPorts2 = RunBatch(5523, 5544, folderPath);
-        retryPorts.AddRange(failedPorts2);
+        retryPorts.AddRange(RunBatch(5523, 5544, folderPath));
 
         // Retry port gagal terakhir
         if (retryPorts.Count > 0)
