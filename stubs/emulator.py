@@ -27,6 +27,7 @@ def blank_png(width=540, height=960):
 
 
 SCREEN = blank_png()
+OUTPUT = threading.Lock()  # one line per command: instances print from their own threads
 
 
 class Instance:
@@ -34,7 +35,8 @@ class Instance:
         self.port, self.state, self.storage = port, state, {}
 
     def shell(self, command):
-        print(f"[{self.port}] {command}", flush=True)
+        with OUTPUT:
+            print(f"[{self.port}] {command}", flush=True)
         args = command.split()
         if args[:1] == ["monkey"] and "-p" in args[:-1]:
             if self.state != "nogame" and args[args.index("-p") + 1] == GAME:
